@@ -1,0 +1,7 @@
+namespace norbetra.sysaren.app.wurfl.testharness1
+{
+    public partial class _Default
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
