@@ -308,9 +308,9 @@ namespace Albezo.Wurfl
 				if (index == null)
 				{
 					WurflDeviceIndex parent = GetDeviceById(device.FallbackId);
-					if (parent == null) throw new WurflImportException(String.Format("Import failed, device id='{0}' has unknown fallback '{1}'", device.WurflData.Src.Src + "::" + device.Id, device.FallbackId));
+					if (parent == null) throw new WurflImportException(String.Format("Import failed, device id='{0}' has unknown fallback '{1}'", device.WurflData?.Src?.Src + "::" + device.Id, device.FallbackId));
 					WurflDeviceIndex already = GetDeviceByUa(device.UserAgent);
-					if (already != null) throw new WurflImportException(String.Format("Import failed, device id='{0}' user_agent='{1}' already found at device='{2}'", device.WurflData.Src.Src + "::" + device.Id, device.UserAgent, already.Device.WurflData.Src.Src + "::" + already.Device.Id));
+					if (already != null) throw new WurflImportException(String.Format("Import failed, device id='{0}' user_agent='{1}' already found at device='{2}'", device.WurflData?.Src?.Src + "::" + device.Id, device.UserAgent, already.Device.WurflData.Src.Src + "::" + already.Device.Id));
 					
 					// The device is created as a child of its fallback. ActualDeviceRoot is parsed
 					// as a boolean string, for example "true".
@@ -327,8 +327,56 @@ namespace Albezo.Wurfl
 			WurflPatch patch = new WurflPatch();
 			patch.Version.Ver = String.Format("Diff from '{0}'\r\n          to '{1}", wurfl.Version.Ver, that.wurfl.Version.Ver);
 			patch.Version.LastUpdated = DateTime.Now.ToString("s");
-			
-			throw new NotImplementedException("Not implemented yet...");
+
+			// generic goes first, so that the capabilities it defines anew exist before any other
+			// device of the patch uses them.
+			ArrayList ids = new ArrayList(that.AllDeviceIds);
+			ids.Remove("generic");
+			ids.Insert(0, "generic");
+			foreach (string id in ids)
+				DiffDevice(that.GetDeviceById(id), patch);
+			return patch;
+		}
+
+		/// <summary>
+		/// Adds a device of another index to a diff patch. A device this index lacks goes in whole,
+		/// after its fallback, with the capabilities it defines itself; a device in both goes in
+		/// with each capability whose value differs, and only if there is one.
+		/// </summary>
+		private void DiffDevice(WurflDeviceIndex thatDevice, WurflPatch patch)
+		{
+			string id = thatDevice.Device.Id;
+			if (patch.Devices[id] != null) return;
+			WurflDeviceIndex thisDevice = idMap[id] as WurflDeviceIndex;
+
+			WurflDevice device = new WurflDevice();
+			device.Id = id;
+			device.UserAgent = thatDevice.Device.UserAgent;
+			device.FallbackId = thatDevice.Fallback.Device.Id;
+			if (thisDevice == null)
+			{
+				if (idMap[device.FallbackId] == null) DiffDevice(thatDevice.Fallback, patch);
+				if (object.ReferenceEquals(thatDevice.ActualDeviceRoot, thatDevice)) device.ActualDeviceRoot = "true";
+			}
+			else thisDevice.Resolve();
+
+			foreach (WurflCapability cap in thatDevice.GetCapabilities())
+			{
+				if (cap == null) continue;
+				if (thisDevice == null ? cap.Device.Id != id : thisDevice[cap.Name] != null && thisDevice[cap.Name].Value == cap.Value) continue;
+				WurflGroup group = device[cap.Group.Id];
+				if (group == null)
+				{
+					group = new WurflGroup();
+					group.Id = cap.Group.Id;
+					device.Add(group);
+				}
+				WurflCapability copy = new WurflCapability();
+				copy.Name = cap.Name;
+				copy.Value = cap.Value;
+				group.Add(copy);
+			}
+			if (thisDevice == null || device.Group.Count > 0) patch.Devices.Add(device);
 		}
 	}
 	

@@ -264,7 +264,7 @@ namespace Albezo.Wurfl
             {
 
                 // Manifest
-                if (!remoteWurflIndex.Manifest.Checksum.Equals(index.Manifest.Checksum))
+                if (BitConverter.ToString(remoteWurflIndex.Manifest.Checksum.Hash) != BitConverter.ToString(index.Manifest.Checksum.Hash))
                 {
                     logger.Warn(String.Format("Need saving, Manifest checksum differs, '{0}' old {1} != new {2}",
                                               remoteWurflIndex.Manifest.Uri,
@@ -285,7 +285,7 @@ namespace Albezo.Wurfl
                 }
 
                 // Data file
-                if (!remoteWurflIndex.Manifest.DataRef.Checksum.Equals(index.Manifest.DataRef.Checksum))
+                if (BitConverter.ToString(remoteWurflIndex.Manifest.DataRef.Checksum.Hash) != BitConverter.ToString(index.Manifest.DataRef.Checksum.Hash))
                 {
                     logger.Warn(String.Format("Need saving, data file differs, '{0}' old {1} new {2}",
                                               remoteWurflIndex.Manifest.DataRef.Src,
@@ -310,8 +310,8 @@ namespace Albezo.Wurfl
                 {
 
                     if (
-                        !remoteWurflIndex.Patches[i].Src.Checksum.Equals(
-                             index.Patches[i].Src.Checksum)
+                        BitConverter.ToString(remoteWurflIndex.Patches[i].Src.Checksum.Hash) !=
+                             BitConverter.ToString(index.Patches[i].Src.Checksum.Hash)
                         )
                     {
                         logger.Warn(String.Format("Need saving, patch file differs, '{0}' old {1} new {2}",
