@@ -4,6 +4,7 @@
 # HARNESS_PORT sets the port of the harness (default 8080), HARNESS_FASTCGI_PORT the one
 # between nginx and Mono (default 9000).
 set -e
+export PATH="$PATH:/usr/sbin"
 here=$(cd "$(dirname "$0")" && pwd)
 root="$here/sysaren/app/wurfl/testharness1"
 port=${HARNESS_PORT:-8080}
