@@ -352,7 +352,7 @@ namespace Albezo.Wurfl
 			WurflDevice device = new WurflDevice();
 			device.Id = id;
 			device.UserAgent = thatDevice.Device.UserAgent;
-			device.FallbackId = thatDevice.Fallback.Device.Id;
+			device.FallbackId = thatDevice.Device.FallbackId;
 			if (thisDevice == null)
 			{
 				if (idMap[device.FallbackId] == null) DiffDevice(thatDevice.Fallback, patch);
