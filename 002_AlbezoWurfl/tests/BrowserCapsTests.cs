@@ -53,7 +53,9 @@ namespace Albezo.Wurfl.Tests
                 WurflIndex index = data.Load();
                 Wurfl2BrowserCapsMapper mapper = new Wurfl2BrowserCapsMapper(index, "SAMSUNG-SGH-i900/1.0");
                 mapper.AddBrowserCaps("mobileDeviceModel", "SGH-i900");
-                foreach (bool excel in new bool[] { false, true })
+                // The excel form goes first: the reader refuses it, and the plain form that
+                // follows it into caps.xml reads back.
+                foreach (bool excel in new bool[] { true, false })
                 {
                     StreamWriter writer = new StreamWriter(data["caps.xml"]);
                     Wurfl2BrowserCapsMapper.DumpPrefix(writer, excel, index);
@@ -62,13 +64,8 @@ namespace Albezo.Wurfl.Tests
                     XmlDocument doc = new XmlDocument();
                     doc.Load(data["caps.xml"]);
                     Assert.Equal(excel ? "SGH-i900" : null, doc.SelectSingleNode("//case/browserCaps/mobileDeviceModel")?.InnerText);
+                    if (excel) Assert.Throws<ApplicationException>(() => new SimpleBrowserCapsReader(data["caps.xml"]));
                 }
-                Assert.Throws<ApplicationException>(() => new SimpleBrowserCapsReader(data["caps.xml"]));
-
-                StreamWriter plain = new StreamWriter(data["caps.xml"]);
-                Wurfl2BrowserCapsMapper.DumpPrefix(plain, false, index);
-                mapper.Dump(plain, "^SAMSUNG\\-SGH\\-i900", "SAMSUNG-SGH-i900/1.0", false);
-                Wurfl2BrowserCapsMapper.DumpPostfix(plain);
                 SimpleBrowserCapsReader.Device device = new SimpleBrowserCapsReader(data["caps.xml"]).Devices[0];
                 Assert.Equal("SAMSUNG-SGH-i900/", device.InitialSubstring);
                 Assert.True(device.InitialSubstringMatch);
