@@ -270,13 +270,13 @@ namespace Albezo.Wurfl {
                 logger.Error(string.Format("Device {0} non-existing fallback '{1}', using 'generic'", device.Id, device.FallbackId));
                 fallback = index.GenericDevice;
             }
-            // Own slots are kept, gaps are taken from the fallback, and the fallback's extra
-            // trailing slots are appended.
-            capabilitiesMap.Capacity = fallback.capabilitiesMap.Capacity;
+            // Own slots are kept, gaps are taken from the fallback where it has the slot, and the
+            // fallback's extra trailing slots are appended.
+            capabilitiesMap.Capacity = Math.Max(capabilitiesMap.Capacity, fallback.capabilitiesMap.Capacity);
             int i = 0;
             for (; i < capabilitiesMap.Count; i++)
             {
-                if (capabilitiesMap[i] == null)
+                if (capabilitiesMap[i] == null && i < fallback.capabilitiesMap.Count)
                     capabilitiesMap[i] = fallback.capabilitiesMap[i];
             }
             for (; i < fallback.capabilitiesMap.Count; i++)
@@ -475,8 +475,10 @@ namespace Albezo.Wurfl {
         /// </summary>
         internal virtual void ImportPatch(WurflDevice deviceData)
         {
+            if (deviceData.Group == null) return;
             foreach (WurflGroup pg in deviceData.Group)
             {
+                if (pg.Capability == null) continue;
                 foreach (WurflCapability pc in pg.Capability)
                 {
                     WurflCapability d = this[pc.Name];

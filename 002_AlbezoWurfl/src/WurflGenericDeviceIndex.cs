@@ -49,8 +49,10 @@ namespace Albezo.Wurfl
         // duplication with WurflDeviceIndex.ImportPatch
         internal override void ImportPatch(WurflDevice deviceData)
         {
+            if (deviceData.Group == null) return;
             foreach (WurflGroup pg in deviceData.Group)
             {
+                if (pg.Capability == null) continue;
                 foreach (WurflCapability pc in pg.Capability)
                 {
                     WurflCapability d = this[pc.Name];

@@ -17,6 +17,8 @@ namespace Albezo.Wurfl
 
 		// All known wurfl/patches
 		ArrayList patches = new ArrayList();
+		// Patches merged by ImportPatch
+		ArrayList imported = new ArrayList();
 
 		// We maintain two views of the deviceids and useragents:
 		// - arrays (string[]) which are handed out to uses via properties as catalog of devicess
@@ -31,6 +33,8 @@ namespace Albezo.Wurfl
 		
 		Patricia trie;
 		Hashtable looseCache = new Hashtable();
+		// At this many user agents the loose cache is emptied, so that it stays bounded.
+		const int MaxLooseCache = 1000;
 
 		Hashtable internalizedMap = new Hashtable(1000, 0.5f);
 		ArrayList internalizedList = new ArrayList(1000);
@@ -44,18 +48,20 @@ namespace Albezo.Wurfl
 
 
 		/// <summary>
-		/// Builds all lookup tables from the loaded data. The collections are reset here, so any
-		/// previously indexed devices are dropped.
+		/// Builds all lookup tables from the loaded data. The collections, the generic device and
+		/// the loose cache are reset here, so any previously indexed devices are dropped.
 		/// </summary>
 		private void BuildIndex()
 		{
-			// This dereferences Devices before the null check below, so a data set without a
-			// device list fails here.
-			idMap = new Hashtable((int)(wurfl.Devices.Device.Count), 0.75f);
-			uaMap = new Hashtable((int)(wurfl.Devices.Device.Count), 0.75f);
-			idList = new ArrayList(wurfl.Devices.Device.Count*2);
-			uaList = new ArrayList(wurfl.Devices.Device.Count*2);
+			// A data set without a device list gives an empty index.
+			int count = wurfl.Devices != null ? wurfl.Devices.Device.Count : 0;
+			idMap = new Hashtable(count, 0.75f);
+			uaMap = new Hashtable(count, 0.75f);
+			idList = new ArrayList(count*2);
+			uaList = new ArrayList(count*2);
 			trie = new Patricia();
+			fGenericDeviceIndex = null;
+			looseCache.Clear();
 			if (wurfl.Devices != null)
 			{
 				foreach (WurflDevice device in wurfl.Devices.Device)
@@ -225,8 +231,8 @@ namespace Albezo.Wurfl
 		}
 		
 		/// <summary>
-		/// Results are cached per requested user agent. The cache is only cleared for user agents
-		/// that are added later as exact entries.
+		/// Results are cached per requested user agent. The cache is cleared for user agents that
+		/// are added later as exact entries, and as a whole when it holds MaxLooseCache of them.
 		/// </summary>
 		public WurflLooseMatch GetDeviceByUaLoose(string ua)
 		{
@@ -243,6 +249,7 @@ namespace Albezo.Wurfl
 				WurflDeviceIndex index = (WurflDeviceIndex)node.Value;
 				index.Resolve();
 				
+				if (looseCache.Count >= MaxLooseCache) looseCache.Clear();
 				looseCache[ua] = lm = new WurflLooseMatch(ua, index, residue);
 			}
 			return lm;
@@ -288,6 +295,9 @@ namespace Albezo.Wurfl
 				if (object.ReferenceEquals(p, patch)) 
 					throw new WurflImportException(String.Format("Import failed, patch already part of the index"));
 			}
+			if (imported.Contains(patch))
+				throw new WurflImportException(String.Format("Import failed, patch already imported"));
+			imported.Add(patch);
 			
 			/* The general idea of this algorithm is:
 			 * - start matching ids, if device root is found, start trying to find user agents

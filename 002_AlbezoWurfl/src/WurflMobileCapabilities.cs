@@ -24,6 +24,8 @@ namespace Albezo.Wurfl
 		}
 
 		private static Hashtable mappers = new Hashtable();
+		// At this many user agents the cache of mappers is emptied, so that it stays bounded.
+		private const int MaxMappers = 1000;
 
 		private Wurfl2BrowserCapsMapper mapper;
 		public string uaString;
@@ -74,7 +76,7 @@ namespace Albezo.Wurfl
 		/// </summary>
 		public WurflDeviceIndex DeviceIndex
 		{
-			get { return mapper.Index; }
+			get { return mapper != null ? mapper.Index : null; }
 		}
 
 		/// <summary>
@@ -106,8 +108,13 @@ namespace Albezo.Wurfl
 						}
 						WurflIndex index = wurfl.Index;
 						Wurfl2BrowserCapsMapper.VerbatimGroups = @"product_info,wml_ui,xhtml_ui,display,storage,streaming";
-						Wurfl2BrowserCapsMapper.VerbatimSuspendGroups = @"chtml_ui,secutiry,object_download,drm,wap_push,j2me,mms,sms,sound_format";
+						Wurfl2BrowserCapsMapper.VerbatimSuspendGroups = @"chtml_ui,security,object_download,drm,wap_push,j2me,mms,sms,sound_format";
 
+						if (mappers.Count >= MaxMappers)
+						{
+							foreach (Wurfl2BrowserCapsMapper dropped in mappers.Values) dropped.Detach();
+							mappers.Clear();
+						}
 						mappers[ua] = mapper = new Wurfl2BrowserCapsMapper(index,ua);
 					}
 			

@@ -79,8 +79,10 @@ namespace Albezo.Wurfl
         {
             get
             {
-                if (index == null) LoadIndex();
-                return index;
+                // Read once a round, so that a reload on another thread cannot clear it in between.
+                WurflIndex current;
+                while ((current = index) == null) LoadIndex();
+                return current;
             }
         }
 
@@ -138,6 +140,7 @@ namespace Albezo.Wurfl
         }
 
         Hashtable watchedPaths = new Hashtable();
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void Watch(string path)
         {
             if (!autoReload) return;
@@ -199,6 +202,7 @@ namespace Albezo.Wurfl
             if (manifestChanged != null) manifestChanged(this, new EventArgs());
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Unwatch()
         {
             System.Collections.ArrayList watchers = new System.Collections.ArrayList(watchedPaths.Values);
@@ -260,7 +264,21 @@ namespace Albezo.Wurfl
 
             bool needSaving = false;
 
-            if (this.index != null)
+            // Taken once, so that a reload on another thread cannot clear it midway. An index that
+            // no request has loaded yet, or that a reload cleared, is loaded now; one that fails
+            // to load counts as missing.
+            WurflIndex index = this.index;
+            if (index == null)
+            {
+                try
+                {
+                    index = Index;
+                }
+                catch (Exception)
+                {
+                }
+            }
+            if (index != null)
             {
 
                 // Manifest

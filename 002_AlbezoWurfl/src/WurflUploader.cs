@@ -175,14 +175,16 @@ namespace Albezo.Wurfl
 		
 		/// <summary>
 		/// Every character above '~', meaning any non-ASCII character, is written as a numeric
-		/// character entity so the output stays ASCII.
+		/// character entity so the output stays ASCII; a surrogate pair makes one entity.
 		/// </summary>
 		public override void WriteString(string text)
 		{
 			char[] buffer = text.ToCharArray();			
 			for(int i = 0; i < buffer.Length; i++)
 			{
-				if (buffer[i] > '~')
+				if (char.IsHighSurrogate(buffer[i]) && i + 1 < buffer.Length && char.IsLowSurrogate(buffer[i + 1]))
+					base.WriteSurrogateCharEntity(buffer[i + 1], buffer[i++]);
+				else if (buffer[i] > '~')
 					base.WriteCharEntity(buffer[i]);
 				else
 					base.WriteChars(buffer, i, 1);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
@@ -146,6 +147,20 @@ namespace Albezo.Wurfl.Tests
             Assert.Equal("N92", caps["model_name"]);
             Assert.Null(caps["no_such_capability"]);
             Assert.True(caps.IsMobileDevice);
+
+            // A thousand and one user agents: the caches stay bounded, and the device lets the
+            // dropped mappers go.
+            for (int i = 0; i <= 1000; i++)
+                new WurflMobileCapabilities(new HttpContext(new Request("NokiaN92-2/" + i)));
+            Assert.InRange(Count(typeof(WurflMobileCapabilities), "mappers", null), 1, 1000);
+            Assert.InRange(Count(typeof(WurflIndex), "looseCache", caps.DeviceIndex.Index), 1, 1000);
+            Assert.InRange(Count(typeof(WurflDeviceIndex), "d", caps.DeviceIndex), 1, 1000);
+        }
+
+        static int Count(Type type, string field, object owner)
+        {
+            object value = type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(owner);
+            return value is Delegate ? ((Delegate)value).GetInvocationList().Length : ((Hashtable)value).Count;
         }
 
         static void DesktopCapabilities()

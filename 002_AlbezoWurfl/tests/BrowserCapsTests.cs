@@ -95,7 +95,8 @@ namespace Albezo.Wurfl.Tests
 
                 Assert.Throws<ApplicationException>(() => Read(data, "<case match='^Nokia'><case match='^Nokia6600'>tables = true</case></case>"));
                 Assert.Throws<ApplicationException>(() => Read(data, "<case match='^Nokia'>\n tables\n</case>"));
-                Assert.Throws<ApplicationException>(() => Read(data, "<case match='^Nokia.*'>\n tables = true\n</case>"));
+                foreach (string match in new string[] { "^Nokia.*", "^Nokia|^Sony", "^Nokia6600?" })
+                    Assert.Throws<ApplicationException>(() => Read(data, "<case match='" + match + "'>\n tables = true\n</case>"));
             }
         }
 

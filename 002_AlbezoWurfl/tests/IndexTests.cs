@@ -67,6 +67,16 @@ namespace Albezo.Wurfl.Tests
                 Assert.Same(n92, index["nokia_n92_ver1"]);
                 Assert.Null(index.GetDeviceById("no_such_device"));
                 Assert.Null(index.GetDeviceByUa("NoSuchPhone"));
+
+                // A device's own capability that its fallback lacks leaves a gap past the end of
+                // the fallback's slots.
+                data.LoadPatch("own.xml",
+                    "<device id='one' user_agent='One' fall_back='generic'><group id='test'><capability name='one_only' value='1' /></group></device>" +
+                    "<device id='two' user_agent='Two' fall_back='generic'><group id='test'><capability name='two_only' value='2' /></group></device>");
+                WurflIndex own = new WurflDownloader().LoadWurfl(data.WriteManifest("own_manifest.xml", "<wurfl src='wurfl.xml' patches='own.xml' /><wurfl_patch src='own.xml' />"));
+                Assert.Equal("2", own.GetDeviceById("two")["two_only"].Value);
+                Assert.Null(own.GetDeviceById("two")["one_only"]);
+                Assert.Equal("Nokia", own.GetDeviceById("nokia_n92_ver1")["brand_name"].Value);
             }
         }
 
@@ -181,14 +191,14 @@ namespace Albezo.Wurfl.Tests
             using (TestData data = new TestData())
             {
                 WurflIndex index = data.Load();
-                index.GetDeviceById("nokia_n92_ver1").Set("model_name", "N92 caf\u00e9");
+                index.GetDeviceById("nokia_n92_ver1").Set("model_name", "N92 caf\u00e9 \U0001F4F1");
                 Directory.CreateDirectory(data["saved"]);
                 new WurflUploader().SaveWurfl(index, Path.Combine(data["saved"], "manifest.xml"));
                 string patch = File.ReadAllText(Path.Combine(data["saved"], "patch.xml"));
                 Assert.Contains("N92 caf&#", patch);
                 Assert.DoesNotContain("\u00e9", patch);
                 WurflIndex saved = new WurflDownloader().LoadWurfl(Path.Combine(data["saved"], "manifest.xml"));
-                Assert.Equal("N92 caf\u00e9", saved.GetDeviceById("nokia_n92_ver1")["model_name"].Value);
+                Assert.Equal("N92 caf\u00e9 \U0001F4F1", saved.GetDeviceById("nokia_n92_ver1")["model_name"].Value);
                 Assert.Equal("N95", saved.GetDeviceById("nokia_n95_ver1")["model_name"].Value);
 
                 File.AppendAllText(data["wurfl.xml"], "<!-- unchanged -->");

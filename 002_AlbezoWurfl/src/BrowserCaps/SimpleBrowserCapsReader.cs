@@ -75,7 +75,7 @@ namespace Albezo.Wurfl.BrowserCaps
                     if (val.StartsWith("\"") &&
                         val.EndsWith("\""))
                     {
-                        val = val.Substring(1, val.Length - 2);
+                        val = val.Substring(1, Math.Max(val.Length - 2, 0));
                     }
 
                     props[name] = val;
@@ -89,7 +89,7 @@ namespace Albezo.Wurfl.BrowserCaps
                     // does not count as a regex operator.
                     string r2 = Regex.Replace(raw, @"\\.", "");
 
-                    if (r2.IndexOfAny(".*()[]^$+{}".ToCharArray()) < 0)
+                    if (r2.IndexOfAny(".*()[]^$+{}|?".ToCharArray()) < 0)
                     {
                         // The literal prefix is the pattern with the escapes undone. For example,
                         // ^Nokia\.X gives "Nokia.X", and a slash is then appended because the

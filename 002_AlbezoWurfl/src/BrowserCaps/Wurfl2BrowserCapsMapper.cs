@@ -163,7 +163,8 @@ namespace Albezo.Wurfl.BrowserCaps
 		{
 			// The mapping tables are static and shared, so the groups are scanned once, against
 			// the generic device of the first index given; later indexes add no mappings. The
-			// check-then-clear on firstUse is not locked.
+			// check-then-clear on firstUse is locked, so a concurrent first use waits for the scan.
+			lock (mappings)
 			if (firstUse)
 			{
 				// Groups are matched by exact Id after splitting on commas, so a space after a
@@ -202,6 +203,15 @@ namespace Albezo.Wurfl.BrowserCaps
 
 			// And only do this once
 			MappCapabilities();
+		}
+
+		/// <summary>
+		/// Stops the remapping on capability changes, so that a mapper dropped from a cache is not
+		/// kept by its device.
+		/// </summary>
+		public void Detach()
+		{
+			wurflDevice.Index.CapabilityChanged-=new WurflDeviceIndex.CapabilityChangedDelegate(Index_CapabilityChanged);
 		}
 
 		// Remap all capabilities when a capability of the device changes
