@@ -78,7 +78,7 @@ namespace Harness.Tests
         /// Opens the page and posts it back as a browser does, with the lists set and one button
         /// pressed.
         /// </summary>
-        public Page Click(string page, string device, string capability, string button)
+        public Page Click(string page, string device, string capability, string button, string userAgent = UserAgent)
         {
             NameValueCollection form = new NameValueCollection();
             foreach (Match hidden in Regex.Matches(Get(page), "<input type=\"hidden\" name=\"([^\"]*)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
@@ -88,7 +88,7 @@ namespace Harness.Tests
             form[button] = button;
             using (WebClient client = new WebClient())
             {
-                client.Headers[HttpRequestHeader.UserAgent] = UserAgent;
+                client.Headers[HttpRequestHeader.UserAgent] = userAgent;
                 return new Page(Encoding.UTF8.GetString(client.UploadValues(url + page, form)));
             }
         }
@@ -146,6 +146,7 @@ namespace Harness.Tests
             Page current = harness.Click(page, "current device", "max_image_width", "butGetCapability");
             Assert.Equal("max_image_width: 800", current.Label);
             Assert.Matches(@"^[0-9.,E-]+ ms - current\.max_image_width: 800\r?\n\r?\n[0-9.,E-]+ ms - NokiaN92-2", current.Log);
+            Assert.Equal("resolution_width: 320", harness.Click(page, "current device", "resolution_width", "butGetCapability", "NokiaN92-2").Label);
         }
 
         [Theory]

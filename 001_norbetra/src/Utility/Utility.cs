@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections;
+using System.Runtime.CompilerServices;
 
 namespace Utility
 {
@@ -125,8 +126,9 @@ namespace Utility
     {
         /// <summary>
         /// This returns one shared Log per key and creates it on first use. The Hashtable is static
-        /// and unsynchronised, and entries are never removed.
+        /// and synchronised, and entries are never removed.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static Log logItem(string vs_key) 
         {
             if (mc_logItems.ContainsKey(vs_key))
@@ -169,6 +171,7 @@ namespace Utility
         /// </summary>
         private bool b_appendDateTime = false;
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void appendLog(string vs_msg)
         {
             string s_dateTimeIfEnabled = string.Empty;
@@ -193,6 +196,7 @@ namespace Utility
         /// <summary>
         /// Clearing empties the shared log for every user of that implementation's page.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void clearLog() {
             ms_log = string.Empty;
         }

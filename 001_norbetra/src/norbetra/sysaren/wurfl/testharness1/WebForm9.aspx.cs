@@ -22,7 +22,7 @@ namespace norbetra.sysaren.wurfl.testharness1
                     cboCapabilities.DataSource = Utility.wurfl.capabilities;
                     cboCapabilities.DataBind();
 
-                    if (Request["cboCapabilities"] != null)
+                    if (Request["cboCapabilities"] != null && cboCapabilities.Items.FindByValue(Request["cboCapabilities"]) != null)
                     {
                         cboCapabilities.Text = Request["cboCapabilities"].ToString();
                     }
@@ -30,7 +30,7 @@ namespace norbetra.sysaren.wurfl.testharness1
                     cboUserAgent.DataSource = Utility.wurfl.devices;
                     cboUserAgent.DataBind();
 
-                    if (Request["cboDevice"] != null)
+                    if (Request["cboDevice"] != null && cboUserAgent.Items.FindByValue(Request["cboDevice"]) != null)
                     {
                         cboUserAgent.Text = Request["cboDevice"].ToString();
                     }

@@ -22,7 +22,7 @@ namespace norbetra.sysaren.app.wurfl.testharness1
                 cboCapabilities.DataSource = Utility.wurfl.capabilities;
                 cboCapabilities.DataBind();
 
-                if (Request["cboCapabilities"] != null)
+                if (Request["cboCapabilities"] != null && cboCapabilities.Items.FindByValue(Request["cboCapabilities"]) != null)
                 {
                     cboCapabilities.Text = Request["cboCapabilities"].ToString();
                 }
@@ -30,7 +30,7 @@ namespace norbetra.sysaren.app.wurfl.testharness1
                 cboUserAgent.DataSource = Utility.wurfl.devices;
                 cboUserAgent.DataBind();
 
-                if (Request["cboDevice"] != null)
+                if (Request["cboDevice"] != null && cboUserAgent.Items.FindByValue(Request["cboDevice"]) != null)
                 {
                     cboUserAgent.Text = Request["cboDevice"].ToString();
                 }
@@ -46,14 +46,15 @@ namespace norbetra.sysaren.app.wurfl.testharness1
             Albezo.Wurfl.WurflMobileCapabilities capabilities = null;
             string capabilityValue = null;
 
-            // The Albezo capabilities object is built once and stored in Application state. Later
-            // requests reuse it without assigning Context.Request.Browser.
-            if (Application["albezoCapabilities"] == null)
+            // The Albezo capabilities object is stored in Application state and reused while the
+            // requests come with the same user agent; another user agent gets its own.
+            capabilities = Application["albezoCapabilities"] as Albezo.Wurfl.WurflMobileCapabilities;
+            if (capabilities == null || capabilities.uaString != Request.UserAgent)
             {
-                // created once for each App instance
+                // created again for each new user agent
                 capabilities = new Albezo.Wurfl.WurflMobileCapabilities(Context);
-                // This runs only on the first click after application start, so only that request
-                // has its Browser replaced.
+                // This runs only when the user agent changes, so only that request has its
+                // Browser replaced.
                 Context.Request.Browser = capabilities;
                 Application["albezoCapabilities"] = capabilities; // cache for performance improvement
             }
@@ -63,7 +64,6 @@ namespace norbetra.sysaren.app.wurfl.testharness1
             if (cboUserAgent.SelectedItem.Text == Utility.wurfl.devices[0])
             {
                 // get capabilities for user request's session
-                capabilities = Application["albezoCapabilities"] as Albezo.Wurfl.WurflMobileCapabilities;
                 capabilityValue = capabilities.DeviceIndex[cboCapabilities.Text].Value;
             }
             else
