@@ -48,14 +48,14 @@ namespace Albezo.Wurfl
         /// </summary>
         public WurflIndex LoadWurfl(Uri manifestUri)
         {
-            MD5 indexChecksumX;
+            MD5 manifestChecksum;
 
             WurflIndex index = new WurflIndex();
 
             Stream wurflManifestFile;
             try
             {
-                wurflManifestFile = Open(manifestUri, out indexChecksumX);
+                wurflManifestFile = Open(manifestUri, out manifestChecksum);
                 try
                 {
                     logger.Debug(string.Format("Loading manifest {0}", manifestUri));
@@ -87,23 +87,23 @@ namespace Albezo.Wurfl
 
             // The MD5 result is complete only after the stream has been read to the end through
             // the CryptoStream, so it is stored after deserialisation.
-            index.Manifest.Checksum = indexChecksumX;
-            indexChecksumX = null;
+            index.Manifest.Checksum = manifestChecksum;
+            manifestChecksum = null;
 
             index.Manifest.Uri = manifestUri;
 
-            WurflManifest m1 = index.Manifest;
+            WurflManifest manifest = index.Manifest;
 
-            Hashtable nameSpace = new Hashtable(m1.PatchRef.Count + 1);
+            Hashtable nameSpace = new Hashtable(manifest.PatchRef.Count + 1);
 
             WurflData d;
             try
             {
-                d = LoadData(new Uri(manifestUri, m1.DataRef.Src), out m1.DataRef.Checksum);
-                nameSpace[m1.DataRef.Src] = m1.DataRef;
-                m1.DataRef.Manifest = m1;
-                m1.DataRef.Data = d;
-                m1.DataRef.Data.Src = m1.DataRef;
+                d = LoadData(new Uri(manifestUri, manifest.DataRef.Src), out manifest.DataRef.Checksum);
+                nameSpace[manifest.DataRef.Src] = manifest.DataRef;
+                manifest.DataRef.Manifest = manifest;
+                manifest.DataRef.Data = d;
+                manifest.DataRef.Data.Src = manifest.DataRef;
                 index.Load(d);
 
             }
@@ -113,19 +113,19 @@ namespace Albezo.Wurfl
                     String.Format("Cannot load the data file of WURFL manifest: {0}", manifestUri), manifestUri, ex);
             }
 
-            foreach (WurflRef wp in m1.PatchRef)
+            foreach (WurflRef wp in manifest.PatchRef)
             {
                 // A patch may not refer back to a file that was loaded before it. All references
                 // are checked after every file is loaded.
                 if (nameSpace.Contains(wp.Patches))
                     throw new WurflLoadingException(
                         string.Format("manifest '{0}': wurfl_patch '{1}' references earlier patch '{2}'",
-                        m1.Uri, wp.Src, wp.Patches), manifestUri);
+                        manifest.Uri, wp.Src, wp.Patches), manifestUri);
                 try
                 {
                     WurflPatch pd = LoadPatch(new Uri(manifestUri, wp.Src), out wp.Checksum);
                     nameSpace[wp.Src] = wp;
-                    wp.Manifest = m1;
+                    wp.Manifest = manifest;
                     wp.Data = pd;
                     wp.Data.Src = wp;
                     index.Patch(pd);
@@ -144,19 +144,19 @@ namespace Albezo.Wurfl
 
             // Only now are all files in nameSpace, so forward references to later patches can be
             // resolved.
-            m1.DataRef.PatchesRef = nameSpace[m1.DataRef.Patches] as WurflRef;
-            if (m1.DataRef.PatchesRef == null)
+            manifest.DataRef.PatchesRef = nameSpace[manifest.DataRef.Patches] as WurflRef;
+            if (manifest.DataRef.PatchesRef == null)
                 throw new WurflLoadingException(
                     string.Format("manifest '{0}': wurfl '{1}' references undefined patch '{2}'",
-                    m1.Uri, m1.DataRef.Src, m1.DataRef.Patches), manifestUri);
+                    manifest.Uri, manifest.DataRef.Src, manifest.DataRef.Patches), manifestUri);
 
-            foreach (WurflRef wp in m1.PatchRef)
+            foreach (WurflRef wp in manifest.PatchRef)
             {
                 wp.PatchesRef = nameSpace[wp.Patches] as WurflRef;
                 if (wp.PatchesRef == null)
                     throw new WurflLoadingException(
                         string.Format("manifest '{0}': wurfl_patch '{1}' references undefined patch '{2}'",
-                        m1.Uri, wp.Src, wp.Patches), manifestUri);
+                        manifest.Uri, wp.Src, wp.Patches), manifestUri);
             }
             return index;
         }
@@ -179,17 +179,17 @@ namespace Albezo.Wurfl
 
         private Stream DefaultOpenRead(Uri uri)
         {
-            Stream wurflManifestFile;
+            Stream stream;
 
             if (uri.IsFile)
-                wurflManifestFile = File.OpenRead(uri.LocalPath);
+                stream = File.OpenRead(uri.LocalPath);
             else
             {
                 WebRequest webRequest = WebRequest.Create(uri);
                 WebResponse webResponse = webRequest.GetResponse();
-                wurflManifestFile = webResponse.GetResponseStream();
+                stream = webResponse.GetResponseStream();
             }
-            return wurflManifestFile;
+            return stream;
         }
 
         #endregion
@@ -202,9 +202,9 @@ namespace Albezo.Wurfl
             ub.Path = Path.GetFullPath(patchPath);
             ub.Scheme = System.Uri.UriSchemeFile;
             ub.Host = null;
-            MD5 x;
+            MD5 checksum;
 
-            return LoadPatch(ub.Uri, out x);
+            return LoadPatch(ub.Uri, out checksum);
         }
 
         public WurflPatch LoadPatch(Uri patchUri, out MD5 checksum)
@@ -224,15 +224,15 @@ namespace Albezo.Wurfl
             ub.Path = Path.GetFullPath(dataPath);
             ub.Scheme = System.Uri.UriSchemeFile;
             ub.Host = null;
-            MD5 x;
+            MD5 checksum;
 
-            return LoadData(ub.Uri, out x);
+            return LoadData(ub.Uri, out checksum);
         }
 
-        public WurflData LoadData(Uri patchUri, out MD5 checksum)
+        public WurflData LoadData(Uri dataUri, out MD5 checksum)
         {
 
-            using (Stream strm = Open(patchUri, out checksum))
+            using (Stream strm = Open(dataUri, out checksum))
             {
                 XmlSerializer sx = new XmlSerializer(typeof (WurflData));
                 return (WurflData) sx.Deserialize(strm);
@@ -245,11 +245,11 @@ namespace Albezo.Wurfl
         /// </summary>
         private Stream Open(Uri uri, out MD5 checksum)
         {
-            Stream wurflManifestFile = OpenRead(uri);
+            Stream stream = OpenRead(uri);
             checksum = new MD5CryptoServiceProvider();
-            wurflManifestFile = new CryptoStream(wurflManifestFile, checksum,
-                                                 CryptoStreamMode.Read);
-            return wurflManifestFile;
+            stream = new CryptoStream(stream, checksum,
+                                      CryptoStreamMode.Read);
+            return stream;
         }
 
         private WurflManifest LoadManifest(Stream wurflManifestFile)
