@@ -395,20 +395,20 @@ namespace Albezo.Wurfl
 		/// <summary>
 		/// Indexes the capabilites of the device or some section thereof.
 		/// </summary>
-		/// <param name="device">The collection of properties to add to the device.</param>
-		public void Add(WurflGroup device)
+		/// <param name="group">The collection of properties to add to the device.</param>
+		public void Add(WurflGroup group)
 		{
 			if (GroupIndex == null)
 				InitIndex();
-			WurflGroup existing = this[device.Id];
+			WurflGroup existing = this[group.Id];
 			int pos = Group.Count;
 			if (existing != null)
 			{
 				pos = Group.IndexOf(existing);
 				Group.Remove(existing);
 			}
-			Group.Insert(pos, device);
-			GroupIndex[device.Id] = device;
+			Group.Insert(pos, group);
+			GroupIndex[group.Id] = group;
 		}
 
 		/// <summary>
@@ -574,10 +574,10 @@ namespace Albezo.Wurfl
 			int childNo = 0;
 			for (int j = 0; j < children.Count; j++)
 			{
-				int tmp = CommonPrefix(((Patricia) children[j]).prefix, key);
-				if (tmp > i)
+				int common = CommonPrefix(((Patricia) children[j]).prefix, key);
+				if (common > i)
 				{
-					i = tmp;
+					i = common;
 					childNo = j;
 					child = (Patricia) children[j];
 				}

@@ -185,17 +185,17 @@ namespace Albezo.Wurfl {
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                d += value;
+                capabilityChanged += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                d -= value;
+                capabilityChanged -= value;
             }
         }
 
         public delegate void CapabilityChangedDelegate(WurflDeviceIndex deviceIndex, WurflCapability newCapability);
-        CapabilityChangedDelegate d;
+        CapabilityChangedDelegate capabilityChanged;
 
         /// <summary>
         /// Replaces cap with patchCapability at idx, here and in derived devices, but only where
@@ -210,7 +210,7 @@ namespace Albezo.Wurfl {
             if (!object.ReferenceEquals(sparse, cap)) return;
 
             SetSparse(idx, patchCapability);
-            if (d != null) d(this, patchCapability);
+            if (capabilityChanged != null) capabilityChanged(this, patchCapability);
 
             foreach (WurflDeviceIndex dev in derived)
             {

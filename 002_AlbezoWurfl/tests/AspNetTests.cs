@@ -154,7 +154,7 @@ namespace Albezo.Wurfl.Tests
                 new WurflMobileCapabilities(new HttpContext(new Request("NokiaN92-2/" + i)));
             Assert.InRange(Count(typeof(WurflMobileCapabilities), "mappers", null), 1, 1000);
             Assert.InRange(Count(typeof(WurflIndex), "looseCache", caps.DeviceIndex.Index), 1, 1000);
-            Assert.InRange(Count(typeof(WurflDeviceIndex), "d", caps.DeviceIndex), 1, 1000);
+            Assert.InRange(Count(typeof(WurflDeviceIndex), "capabilityChanged", caps.DeviceIndex), 1, 1000);
         }
 
         static int Count(Type type, string field, object owner)

@@ -54,10 +54,10 @@ namespace Albezo.Wurfl.BrowserCaps
             {
                 Match = node.Attributes["match"].Value;
 
-                string[] matches = node.InnerText.Split(
+                string[] lines = node.InnerText.Split(
                     new char[] { '\n' });
                 
-                foreach (string text in matches)
+                foreach (string text in lines)
                 {
                     string t = text.Trim();
 
