@@ -470,9 +470,7 @@ namespace Albezo.Wurfl
 			// becomes "Profile/MIDP- @@@ . @@@ ", so version numbers do not affect the comparison.
 			System.Text.RegularExpressions.Regex re = new System.Text.RegularExpressions.Regex(@"(?<=[^0-9a-zA-Z]|^)[0-9]+(?=[^0-9a-zA-Z]|$)");
 			
-			string s = re.Replace(uaSubstring, " @@@ ");
-			
-			return s;
+			return re.Replace(uaSubstring, " @@@ ");
 		}
 	}
 

@@ -291,7 +291,6 @@ namespace Albezo.Wurfl
                                                   remoteWurflIndex.Manifest.Checksum.Hash)
                                      ));
                     needSaving = true;
-                    ;
                 }
                 else
                 {
@@ -436,9 +435,9 @@ namespace Albezo.Wurfl
         private void ScheduleSave()
         {
             if (m_saveTimer == null) m_saveTimer = new Timer(new TimerCallback(SaveDelayExpired), null, (System.Threading.Timeout.Infinite), System.Threading.Timeout.Infinite);
-            int Timeout = 10000;
-            logger.Debug(String.Format("Will save index in {0}ms", Timeout));
-            m_saveTimer.Change(Timeout, System.Threading.Timeout.Infinite);
+            int saveDelay = 10000;
+            logger.Debug(String.Format("Will save index in {0}ms", saveDelay));
+            m_saveTimer.Change(saveDelay, System.Threading.Timeout.Infinite);
             logger.Debug("Force notify");
             FireManifestChanged();
         }

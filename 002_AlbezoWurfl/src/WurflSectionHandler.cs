@@ -66,8 +66,7 @@ namespace Albezo.Wurfl
 			try
 			{
 				// Returns a WurflSection instance
-				WurflSection wurflSection = new WurflSection(wurflManifest, wurflUpdateUrl, fAutoReload, appLogger);
-				return wurflSection;
+				return new WurflSection(wurflManifest, wurflUpdateUrl, fAutoReload, appLogger);
 			}
 			catch (Exception exc)
 			{

@@ -220,15 +220,15 @@ namespace Albezo.Wurfl.BrowserCaps
 			MappCapabilities();
 		}
 
-		private static void AddMapping(String s)
+		private static void AddMapping(String name)
 		{
-			AddMapping(s, s);
+			AddMapping(name, name);
 		}
 
-		private static void AddMapping(String s, String s1)
+		private static void AddMapping(String browserCapsName, String wurflNames)
 		{
-			mappings.Add(s, s1);
-			sortedKeysArray.Add(s);
+			mappings.Add(browserCapsName, wurflNames);
+			sortedKeysArray.Add(browserCapsName);
 		}
 
 		private void MappCapabilities()
@@ -244,7 +244,7 @@ namespace Albezo.Wurfl.BrowserCaps
 				// trace collects only the capabilities read through device() for this one name, so
 				// each deps entry lists exactly the inputs behind that value.
 				trace.Clear();
-				String maybe = GetCapabilityValue(name,(String) mappings[name]);
+				String maybe = GetCapabilityValue(name, mappings[name]);
 				values.Add(name, maybe);
 				String fullNameValue = "";
 				foreach(WurflCapability cap in trace.Values)
@@ -513,7 +513,6 @@ namespace Albezo.Wurfl.BrowserCaps
 					}
 					if (val == null)
 					{
-						val=null;
 						logger.Debug("Undefined "+key+" -> '"+val+"'");
 						if (missing[key]==null)
 						{
@@ -564,12 +563,12 @@ namespace Albezo.Wurfl.BrowserCaps
 		public String Class
 		{
 			get {
-				String ua =wurflDevice.Index["preferred_markup"].Value;
+				String markup = wurflDevice.Index["preferred_markup"].Value;
 				// Only "wml_", "xhtml_wi_imode" and "html_" prefixes are recognised; any other
 				// markup gives "unknown".
-				if (ua.StartsWith("wml_")) return "wml";
-				else if (ua.StartsWith("xhtml_wi_imode")) return "imode";
-				else if (ua.StartsWith("html_")) return "xhtml";
+				if (markup.StartsWith("wml_")) return "wml";
+				else if (markup.StartsWith("xhtml_wi_imode")) return "imode";
+				else if (markup.StartsWith("html_")) return "xhtml";
 				else return "unknown";
 			}
 		}
