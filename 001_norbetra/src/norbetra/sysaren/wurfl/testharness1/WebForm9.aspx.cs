@@ -24,7 +24,7 @@ namespace norbetra.sysaren.wurfl.testharness1
 
                     if (Request["cboCapabilities"] != null && cboCapabilities.Items.FindByValue(Request["cboCapabilities"]) != null)
                     {
-                        cboCapabilities.Text = Request["cboCapabilities"].ToString();
+                        cboCapabilities.Text = Request["cboCapabilities"];
                     }
 
                     cboUserAgent.DataSource = Utility.wurfl.devices;
@@ -32,7 +32,7 @@ namespace norbetra.sysaren.wurfl.testharness1
 
                     if (Request["cboDevice"] != null && cboUserAgent.Items.FindByValue(Request["cboDevice"]) != null)
                     {
-                        cboUserAgent.Text = Request["cboDevice"].ToString();
+                        cboUserAgent.Text = Request["cboDevice"];
                     }
                 }           
         }
@@ -50,7 +50,7 @@ namespace norbetra.sysaren.wurfl.testharness1
             {
                 // WurflFile.Instance is a single shared instance, so the first click may include
                 // the WURFL file load time in its logged timing.
-                deviceInfo = RedCircle.Framework.Wap.Wurfl.WurflFile.Instance.GetDeviceInfo((Request.UserAgent));
+                deviceInfo = RedCircle.Framework.Wap.Wurfl.WurflFile.Instance.GetDeviceInfo(Request.UserAgent);
             }
             else
             {

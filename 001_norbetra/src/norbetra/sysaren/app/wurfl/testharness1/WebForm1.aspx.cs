@@ -24,7 +24,7 @@ namespace norbetra.sysaren.app.wurfl.testharness1
 
                 if (Request["cboCapabilities"] != null && cboCapabilities.Items.FindByValue(Request["cboCapabilities"]) != null)
                 {
-                    cboCapabilities.Text = Request["cboCapabilities"].ToString();
+                    cboCapabilities.Text = Request["cboCapabilities"];
                 }
 
                 cboUserAgent.DataSource = Utility.wurfl.devices;
@@ -32,7 +32,7 @@ namespace norbetra.sysaren.app.wurfl.testharness1
 
                 if (Request["cboDevice"] != null && cboUserAgent.Items.FindByValue(Request["cboDevice"]) != null)
                 {
-                    cboUserAgent.Text = Request["cboDevice"].ToString();
+                    cboUserAgent.Text = Request["cboDevice"];
                 }
             }
 

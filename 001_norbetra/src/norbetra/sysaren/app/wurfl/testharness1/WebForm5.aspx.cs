@@ -24,7 +24,7 @@ namespace norbetra.sysaren.app.wurfl.testharness1
 
                     if (Request["cboCapabilities"] != null && cboCapabilities.Items.FindByValue(Request["cboCapabilities"]) != null)
                     {
-                        cboCapabilities.Text = Request["cboCapabilities"].ToString();
+                        cboCapabilities.Text = Request["cboCapabilities"];
                     }
 
                     cboUserAgent.DataSource = Utility.wurfl.devices;
@@ -32,7 +32,7 @@ namespace norbetra.sysaren.app.wurfl.testharness1
 
                     if (Request["cboDevice"] != null && cboUserAgent.Items.FindByValue(Request["cboDevice"]) != null)
                     {
-                        cboUserAgent.Text = Request["cboDevice"].ToString();
+                        cboUserAgent.Text = Request["cboDevice"];
                     }
                 }
            
@@ -51,27 +51,27 @@ namespace norbetra.sysaren.app.wurfl.testharness1
                 Application["wurflFileProcessor"] = new wurflApi.deviceFileProcessor(wurflXmlPath); // called once per app instance
             }
 
-            wurflApi.deviceFileProcessor mc_deviceFileProcessor = Application["wurflFileProcessor"] as wurflApi.deviceFileProcessor;
+            wurflApi.deviceFileProcessor o_deviceFileProcessor = Application["wurflFileProcessor"] as wurflApi.deviceFileProcessor;
             // A new getter is created per click around the shared processor and is released by
             // destroy() once the value has been read.
-            wurflApi.capabilitiesGetter mo_capabilitiesGetter = new wurflApi.capabilitiesGetter(ref mc_deviceFileProcessor);      
+            wurflApi.capabilitiesGetter o_capabilitiesGetter = new wurflApi.capabilitiesGetter(ref o_deviceFileProcessor);      
 
             // The first devices entry means "current device", so the incoming Request is passed
             // instead of a sample user agent string.
             if (cboUserAgent.SelectedItem.Text == Utility.wurfl.devices[0])
             {
-                mo_capabilitiesGetter.prepareNavigatorModelCapabilities(Request);
+                o_capabilitiesGetter.prepareNavigatorModelCapabilities(Request);
             }
             else {
-                mo_capabilitiesGetter.prepareNavigatorModelCapabilities(cboUserAgent.Text);
+                o_capabilitiesGetter.prepareNavigatorModelCapabilities(cboUserAgent.Text);
             }
 
-            string sResponse = mo_capabilitiesGetter.getCapability(cboCapabilities.Text);
+            string sResponse = o_capabilitiesGetter.getCapability(cboCapabilities.Text);
             lblResponse.Text = cboCapabilities.Text + ": " + sResponse;
 
             // destroy() is called only after getCapability, since the value has to be read before
             // the getter is torn down.
-            mo_capabilitiesGetter.destroy();
+            o_capabilitiesGetter.destroy();
 
             sw.Stop();
             mo_log.appendLog(Utility.wurfl.formatLog(sw.Elapsed.TotalMilliseconds, cboUserAgent.SelectedItem.Text, lblResponse.Text));
